@@ -47,9 +47,9 @@ namespace EasySchoolMailService
         {
             System.Diagnostics.Process MyProcess = System.Diagnostics.Process.GetCurrentProcess();
             // Services start with the system directory as the working directory. Switching to the
-            // executable's folder makes the relative "debugFile.txt" land beside the service
-            // binary.
-            Directory.SetCurrentDirectory(MyProcess.MainModule.FileName.Substring(0, MyProcess.MainModule.FileName.LastIndexOf("\\")));
+            // folder of the service's own assembly (not the host process's, which under Mono is the
+            // runtime) makes the relative "debugFile.txt" land beside the service binary.
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(typeof(EasySchoolMailService).Assembly.Location));
 
             // Both passes run once right away, so queued mail goes out at start instead of waiting
             // one timer interval. They run synchronously, so OnStart returns only after both
