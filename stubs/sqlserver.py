@@ -64,7 +64,7 @@ def result_set(description, rows):
             elif value is None:
                 out += b'\xFF' * 8
             else:
-                data = value if isinstance(value, bytes) else str(value).encode(UCS2)
+                data = str(value).encode(UCS2)
                 out += struct.pack('<Q', len(data))
                 if data:
                     out += struct.pack('<I', len(data)) + data
