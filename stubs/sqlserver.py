@@ -107,9 +107,11 @@ def run(db, sql, params=None, token=0xFD):
     results = []
     try:
         for cursor in execute(db, sql, params):
-            rows = cursor.fetchall() if cursor.description else []
-            tokens = result_set(cursor.description, rows) if cursor.description else b''
-            results.append((tokens, len(rows) if cursor.description else cursor.rowcount))
+            if cursor.description:
+                rows = cursor.fetchall()
+                results.append((result_set(cursor.description, rows), len(rows)))
+            else:
+                results.append((b'', cursor.rowcount))
     except sqlite3.Error as e:
         failed = error(str(e)) + done(token, 0x02)
     else:

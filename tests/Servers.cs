@@ -21,6 +21,7 @@ namespace EasySchoolMailService.Tests
         public readonly int SqlPort = int.Parse(new SqlConnectionStringBuilder(ConnectionString).DataSource.Split(',')[1]);
         public readonly int SmtpPort = new SmtpClient().Port;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "easyschool-tests-" + Guid.NewGuid().ToString("N"));
+        private string root = AppDomain.CurrentDomain.BaseDirectory;
         private Process sql, smtp;
 
         public static string ConnectionString
@@ -30,6 +31,10 @@ namespace EasySchoolMailService.Tests
 
         public Servers()
         {
+            while (!Directory.Exists(Path.Combine(root, "stubs")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            }
             Directory.CreateDirectory(Folder);
             StartSql();
             smtp = Start("-m aiosmtpd -n -l 127.0.0.1:" + SmtpPort + " -c aiosmtpd.handlers.Mailbox " + Path.Combine(Folder, "mail"), SmtpPort);
@@ -37,11 +42,6 @@ namespace EasySchoolMailService.Tests
 
         public void StartSql()
         {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            }
             sql = Start(string.Format("{0}/stubs/sqlserver.py {1} {2}/easyschool.sqlite {0}/sql/EasySchool.sql", root, SqlPort, Folder), SqlPort);
             SqlConnection.ClearAllPools();
         }
