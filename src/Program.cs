@@ -37,6 +37,7 @@ namespace EasySchoolMailService
         private List<EasyMailMessage> newsletters;
         private List<int> messageIDs;
         private List<int> newsletterIDs;
+        private readonly object passLock = new object();
 
         public EasySchoolMailService()
         {
@@ -52,10 +53,16 @@ namespace EasySchoolMailService
             Directory.SetCurrentDirectory(Path.GetDirectoryName(typeof(EasySchoolMailService).Assembly.Location));
 
             // Both passes run once right away, so queued mail goes out at start instead of waiting
-            // one timer interval. They run synchronously, so OnStart returns only after both
-            // finish.
-            SendEmails();
-            SendNewsletters();
+            // one timer interval. They run on a pool thread, so OnStart returns at once however
+            // long they take.
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                lock (passLock)
+                {
+                    SendEmails();
+                    SendNewsletters();
+                }
+            });
             InitTimer();
 
         }
@@ -84,21 +91,23 @@ namespace EasySchoolMailService
 
         /// <summary>
         /// System.Timers.Timer raises Elapsed on a thread-pool thread and does not wait for the
-        /// previous handler. A pass that outlasts the interval can overlap the next one, and both
-        /// share the newsletters and newsletterIDs fields.
+        /// previous handler. All passes take passLock, so a pass that outlasts the interval makes
+        /// the next one wait: passes share the list fields and the log file.
         /// </summary>
         void newsletterTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            SendNewsletters();
+            lock (passLock)
+            {
+                SendNewsletters();
+            }
         }
 
-        /// <summary>
-        /// Overlapping runs of SendEmails share the messages and messageIDs fields. A new run
-        /// replaces those lists while an older run may still be looping over them.
-        /// </summary>
         void emailTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            SendEmails();
+            lock (passLock)
+            {
+                SendEmails();
+            }
         }
         
         /// <summary>
@@ -118,6 +127,7 @@ namespace EasySchoolMailService
             }
 
             SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings["EasySchool"].ConnectionString);
+            StreamWriter sw = null;
             try
             {
                 conn.Open();
@@ -142,7 +152,7 @@ namespace EasySchoolMailService
 
                 // The log file is opened for append even when debug mode is off, because send
                 // failures are always written to it.
-                StreamWriter sw = new StreamWriter("debugFile.txt", true);
+                sw = new StreamWriter("debugFile.txt", true);
 
                 messages = new List<EasyMailMessage>();
                 messageIDs = new List<int>();
@@ -235,7 +245,7 @@ namespace EasySchoolMailService
                         //sending e-mail
                         try
                         {
-                            // SendFullEmails rethrows, unlike the other Util senders, so a failure
+                            // SendFullEmails rethrows, like the other Util senders, so a failure
                             // can be logged here.
                             Util.SendFullEmails(msg.CredentialUserName,
                                                     msg.CredentialPassword,
@@ -252,9 +262,11 @@ namespace EasySchoolMailService
                         }
                         catch (Exception ex)
                         {
-                            // After a logged send failure, execution still falls through to the
-                            // sent-table update below, so the recipient is marked sent either way.
+                            // After a logged send failure the recipient and its message stay
+                            // unsent, so the next pass sends them again.
                             sw.WriteLine(string.Format("SendFullEmail Exception:{0} {1}", ex.InnerException, ex.Message));
+                            messageIDs.Remove(Convert.ToInt32(msg.MessageId));
+                            continue;
                         }
 
                         //update message sent table - successfully sent
@@ -273,8 +285,6 @@ namespace EasySchoolMailService
                         }
                     }
                 }
-
-                sw.Close();
 
                 //update messages table - all messages sent
                 foreach (int messageID in messageIDs)
@@ -301,7 +311,14 @@ namespace EasySchoolMailService
                                         string subject = string.Format("Mesajul nr. {0} a fost trimis cu succes! ", messageID);
                                         string body = string.Format("Mesajul nr. {0} cu subiectul \"{1}\" a fost trimis cu succes! ", messageID, msg.Subject);
 
-                                        Util.SendEmail(addr, subject, body);
+                                        try
+                                        {
+                                            Util.SendEmail(addr, subject, body);
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                            sw.WriteLine(string.Format("SendEmail Exception:{0} {1}", ex.InnerException, ex.Message));
+                                        }
                                     }
                                 }
                                 // Only the first matching recipient row is needed for the subject,
@@ -322,6 +339,10 @@ namespace EasySchoolMailService
             }
             finally
             {
+                if (sw != null)
+                {
+                    sw.Close();
+                }
                 conn.Close();
             }
         }
@@ -340,6 +361,7 @@ namespace EasySchoolMailService
             }
 
             SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings["EasySchool"].ConnectionString);
+            StreamWriter sw = null;
             try
             {
                 conn.Open();
@@ -359,7 +381,7 @@ namespace EasySchoolMailService
                 cmd.CommandText = query;
                 SqlDataReader sqldr = cmd.ExecuteReader();
 
-                StreamWriter sw = new StreamWriter("debugFile.txt", true);
+                sw = new StreamWriter("debugFile.txt", true);
 
                 messages = new List<EasyMailMessage>();
                 messageIDs = new List<int>();
@@ -439,7 +461,16 @@ namespace EasySchoolMailService
 
 
                         //sending e-mail
-                        Util.SendEmailWithCcAndAttachments(msg.SentFromEmailAddress, sendTo, sendCc, sendAttachments, msg.Subject, msg.Body);
+                        try
+                        {
+                            Util.SendEmailWithCcAndAttachments(msg.SentFromEmailAddress, sendTo, sendCc, sendAttachments, msg.Subject, msg.Body);
+                        }
+                        catch (Exception ex)
+                        {
+                            sw.WriteLine(string.Format("SendEmailWithCcAndAttachments Exception:{0} {1}", ex.InnerException, ex.Message));
+                            messageIDs.Remove(Convert.ToInt32(msg.MessageId));
+                            continue;
+                        }
 
                         //update message sent table - successfully sent
                         try
@@ -455,8 +486,6 @@ namespace EasySchoolMailService
                         }
                     }
                 }
-
-                sw.Close();
 
                 //update messages table - all messages sent
                 foreach (int messageID in messageIDs)
@@ -483,7 +512,14 @@ namespace EasySchoolMailService
                                         string subject = string.Format("Mesajul nr. {0} a fost trimis cu succes! ", messageID);
                                         string body = string.Format("Mesajul nr. {0} cu subiectul \"{1}\" a fost trimis cu succes! ", messageID, msg.Subject);
 
-                                        Util.SendEmail(addr, subject, body);
+                                        try
+                                        {
+                                            Util.SendEmail(addr, subject, body);
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                            sw.WriteLine(string.Format("SendEmail Exception:{0} {1}", ex.InnerException, ex.Message));
+                                        }
                                     }
                                 }
                                 break;
@@ -502,6 +538,10 @@ namespace EasySchoolMailService
             }
             finally
             {
+                if (sw != null)
+                {
+                    sw.Close();
+                }
                 conn.Close();
             }
         }
@@ -569,6 +609,7 @@ namespace EasySchoolMailService
             }
 
             SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings["EasySchool"].ConnectionString);
+            StreamWriter sw = null;
             try
             {
                 conn.Open();
@@ -582,7 +623,7 @@ namespace EasySchoolMailService
                 cmd.CommandText = query;
                 SqlDataReader sqldr = cmd.ExecuteReader();
 
-                StreamWriter sw = new StreamWriter("debugFile.txt", true);
+                sw = new StreamWriter("debugFile.txt", true);
 
                 newsletters = new List<EasyMailMessage>();
                 newsletterIDs = new List<int>();
@@ -637,9 +678,18 @@ namespace EasySchoolMailService
 
 
                     //sending e-mail
-                   
-                    Util.SendEmailWithAttachments(msg.EmailAddress, sendAttachments, msg.Subject, msg.Body);
-                    
+                    try
+                    {
+                        Util.SendEmailWithAttachments(msg.EmailAddress, sendAttachments, msg.Subject, msg.Body);
+                    }
+                    catch (Exception ex)
+                    {
+                        // The row and its newsletter stay unsent, so the next pass sends them again.
+                        sw.WriteLine(string.Format("SendEmailWithAttachments Exception:{0} {1}", ex.InnerException, ex.Message));
+                        newsletterIDs.Remove(Convert.ToInt32(msg.MessageId));
+                        continue;
+                    }
+
                     //update message sent table - successfully sent
                     try
                     {
@@ -653,8 +703,6 @@ namespace EasySchoolMailService
                         //nothing
                     }
                 }
-
-                sw.Close();
 
                 //update messages table - all messages sent
                 foreach (int messageID in newsletterIDs)
@@ -678,6 +726,10 @@ namespace EasySchoolMailService
             }
             finally
             {
+                if (sw != null)
+                {
+                    sw.Close();
+                }
                 conn.Close();
             }
         }
@@ -728,7 +780,7 @@ namespace EasySchoolMailService
 
         private bool isValidEmail(string inputEmail)
         {
-            string pattern = @"^([a-zA-Z0-9_\-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([a-zA-Z0-9\-]+\.)+))([a-zA-Z]{2,4}|[0-9]{1,3})(\]?)$";
+            string pattern = @"^([a-zA-Z0-9_\-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([a-zA-Z0-9\-]+\.)+))([a-zA-Z]{2,}|[0-9]{1,3})(\]?)$";
 
             Regex re = new Regex(pattern);
 

@@ -10,8 +10,8 @@ namespace EasySchoolMailService
     {
         /// <summary>
         /// SendEmail and the next three senders build SmtpClient with no arguments, so the host,
-        /// port and credentials come from the application's mailSettings configuration. They
-        /// swallow all exceptions, so callers never learn that a send failed.
+        /// port and credentials come from the application's mailSettings configuration. Like
+        /// SendFullEmails, they pass every exception on to the caller.
         /// </summary>
         public static void SendEmail(string sentTo, string subject, string body)
         {
@@ -33,6 +33,7 @@ namespace EasySchoolMailService
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
@@ -54,6 +55,7 @@ namespace EasySchoolMailService
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
@@ -85,6 +87,7 @@ namespace EasySchoolMailService
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
@@ -94,25 +97,27 @@ namespace EasySchoolMailService
             {
                 string sentFrom = ConfigurationManager.AppSettings["Email_SMTP_SentFrom"].ToString();
 
-                MailMessage mail = new MailMessage(
+                using (MailMessage mail = new MailMessage(
                     new MailAddress(sentFrom),
-                    new MailAddress(sentTo));
-
-                mail.Subject = subject;
-
-                mail.IsBodyHtml = true;
-                mail.Body = body;
-                
-                foreach (string attachment in attachments)
+                    new MailAddress(sentTo)))
                 {
-                    mail.Attachments.Add(new Attachment(attachment));
-                }
+                    mail.Subject = subject;
 
-                SmtpClient smtp = new SmtpClient();
-                smtp.Send(mail);
+                    mail.IsBodyHtml = true;
+                    mail.Body = body;
+                
+                    foreach (string attachment in attachments)
+                    {
+                        mail.Attachments.Add(new Attachment(attachment));
+                    }
+
+                    SmtpClient smtp = new SmtpClient();
+                    smtp.Send(mail);
+                }
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
@@ -125,30 +130,32 @@ namespace EasySchoolMailService
                     sentFrom = ConfigurationManager.AppSettings["Email_SMTP_SentFrom"].ToString();
                 }
 
-                MailMessage mail = new MailMessage(
+                using (MailMessage mail = new MailMessage(
                     new MailAddress(sentFrom),
-                    new MailAddress(sentTo));
-
-                mail.Subject = subject;
-
-                mail.IsBodyHtml = true;
-                mail.Body = body;
-
-                foreach (string cc in sendCC)
+                    new MailAddress(sentTo)))
                 {
-                    mail.CC.Add(new MailAddress(cc));
-                }
+                    mail.Subject = subject;
 
-                foreach (string attachment in attachments)
-                {
-                    mail.Attachments.Add(new Attachment(attachment));
-                }
+                    mail.IsBodyHtml = true;
+                    mail.Body = body;
 
-                SmtpClient smtp = new SmtpClient();
-                smtp.Send(mail);
+                    foreach (string cc in sendCC)
+                    {
+                        mail.CC.Add(new MailAddress(cc));
+                    }
+
+                    foreach (string attachment in attachments)
+                    {
+                        mail.Attachments.Add(new Attachment(attachment));
+                    }
+
+                    SmtpClient smtp = new SmtpClient();
+                    smtp.Send(mail);
+                }
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
@@ -161,40 +168,41 @@ namespace EasySchoolMailService
         {
             try
             {
-                MailMessage mail = new MailMessage(
+                using (MailMessage mail = new MailMessage(
                     new MailAddress(fromEmailAddress, fromDisplayName),
-                    new MailAddress(sentTo));
-
-                mail.Subject = subject;
-
-                mail.IsBodyHtml = true;
-                mail.Body = body;
-
-                foreach (string cc in sendCC)
+                    new MailAddress(sentTo)))
                 {
-                    mail.CC.Add(new MailAddress(cc));
-                }
+                    mail.Subject = subject;
 
-                foreach (string attachment in attachments)
-                {
-                    mail.Attachments.Add(new Attachment(attachment));
-                }
+                    mail.IsBodyHtml = true;
+                    mail.Body = body;
 
-                SmtpClient smtp = new SmtpClient(smtpHost);
-                smtp.Port = Convert.ToInt32(smtpPort);
-                smtp.Credentials = new NetworkCredential(credentialUserName, credentialPassword);
-                // Only the exact string "1" enables SSL, which matches the cast-to-int column in
-                // the query.
-                if (enableSSL == "1")
-                {
-                    smtp.EnableSsl = true;
-                }
-                else
-                {
-                    smtp.EnableSsl = false;
-                }
+                    foreach (string cc in sendCC)
+                    {
+                        mail.CC.Add(new MailAddress(cc));
+                    }
+
+                    foreach (string attachment in attachments)
+                    {
+                        mail.Attachments.Add(new Attachment(attachment));
+                    }
+
+                    SmtpClient smtp = new SmtpClient(smtpHost);
+                    smtp.Port = Convert.ToInt32(smtpPort);
+                    smtp.Credentials = new NetworkCredential(credentialUserName, credentialPassword);
+                    // Only the exact string "1" enables SSL, which matches the cast-to-int column in
+                    // the query.
+                    if (enableSSL == "1")
+                    {
+                        smtp.EnableSsl = true;
+                    }
+                    else
+                    {
+                        smtp.EnableSsl = false;
+                    }
                 
-                smtp.Send(mail);
+                    smtp.Send(mail);
+                }
             }
             catch (Exception ex)
             {

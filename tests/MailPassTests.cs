@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace EasySchoolMailService.Tests
@@ -45,6 +45,9 @@ namespace EasySchoolMailService.Tests
 
             using (new Service().Start())
             {
+                // OnStart leaves the first pass to a pool thread, so nothing has gone out yet.
+                Assert.Empty(servers.MailsTo("parent1@example.org"));
+                servers.Until(() => servers.Sent("M_MESSAGES", message) && servers.MailsTo("secretariat@example.org").Any(m => m.Contains("Mesajul nr. " + message + " ")));
                 string mail = servers.MailsTo("parent1@example.org").Single();
                 Assert.Contains("From: \"Ana Popescu\" <teacher@example.org>", mail);
                 Assert.Equal("Cc: parent2@example.org", mail.Split('\n').Single(l => l.StartsWith("Cc:")).Trim());
@@ -58,14 +61,19 @@ namespace EasySchoolMailService.Tests
         }
 
         [Fact]
-        public void NewsletterArrivesWithTheTemplatesHeaderAndFooter()
+        public void NewsletterArrivesWithTheTemplatesHeaderAndFooterAndAFailedOneStaysUnsent()
         {
             int template = servers.Insert("N_NEWSLETTER_TEMPLATES", "Header, Footer", "<h1>", "</h1>");
             int newsletter = servers.Insert("M_NEWSLETTERS", "Subject, Body, TemplateID", "News", "Hello", template);
             int row = servers.Insert("M_NEWSLETTER_SENT", "NewsletterID, EmailAddress", newsletter, "reader@example.org");
+            int failed = servers.Insert("M_NEWSLETTERS", "Subject, Body, SentAttachments", "Missing", "Hello", Path.Combine(servers.Folder, "missing.txt"));
+            int failedRow = servers.Insert("M_NEWSLETTER_SENT", "NewsletterID, EmailAddress", failed, "reader2@example.org");
 
             using (new Service().Start())
             {
+                servers.Until(() => servers.Sent("M_NEWSLETTERS", newsletter));
+                Assert.False(servers.Sent("M_NEWSLETTER_SENT", failedRow));
+                Assert.False(servers.Sent("M_NEWSLETTERS", failed));
                 string mail = servers.MailsTo("reader@example.org").Single();
                 Assert.Contains("From: noreply@example.org", mail);
                 Assert.Contains("<h1>Hello</h1>", mail);
@@ -86,10 +94,7 @@ namespace EasySchoolMailService.Tests
                     int sender = servers.Insert("N_SENDER_EMAILS", "Email, EmailAddressID", "office@example.org", Account(0));
                     int row = Recipient(Message("Later", 0, sender), "late@example.org");
 
-                    for (int i = 0; i < 100 && !servers.Sent("M_MESSAGES_SENT", row); i++)
-                    {
-                        Thread.Sleep(100);
-                    }
+                    servers.Until(() => servers.Sent("M_MESSAGES_SENT", row));
                     Assert.True(servers.Sent("M_MESSAGES_SENT", row));
                     Assert.Contains("From: \"Ana Popescu\" <office@example.org>", servers.MailsTo("late@example.org").Single());
                 }
@@ -104,29 +109,64 @@ namespace EasySchoolMailService.Tests
         public void InvalidToLeavesItsRowUnsent()
         {
             int staff = servers.Insert("N_STAFF", "Email, EmailAddressID", "teacher@example.org", Account(0));
-            int row = Recipient(Message("Invalid", 1, staff), "not-an-address^cc@example.org");
+            int message = Message("Invalid", 1, staff);
+            int row = Recipient(message, "not-an-address^cc@example.org");
 
             using (new Service().Start())
             {
+                servers.Until(() => servers.Sent("M_MESSAGES", message));
                 Assert.False(servers.Sent("M_MESSAGES_SENT", row));
                 Assert.Empty(servers.MailsTo("cc@example.org"));
             }
         }
 
         [Fact]
-        public void FailedSendIsLoggedAndItsRowStillMarkedSent()
+        public void FailedSendIsLoggedAndTriedAgainAtTheNextPass()
         {
             string log = Path.Combine(Path.GetDirectoryName(typeof(EasySchoolMailService).Assembly.Location), "debugFile.txt");
-            int before = File.Exists(log) ? File.ReadAllLines(log).Count(l => l.StartsWith("SendFullEmail Exception")) : 0;
+            Func<int> failures = () => File.Exists(log) ? File.ReadAllLines(log).Count(l => l.StartsWith("SendFullEmail Exception")) : 0;
+            int before = failures();
             int staff = servers.Insert("N_STAFF", "Email, EmailAddressID", "teacher@example.org", Account(1));
-            int row = Recipient(Message("Secure", 1, staff), "ssl@example.org");
+            int message = Message("Secure", 1, staff);
+            int row = Recipient(message, "ssl@example.org");
 
             using (new Service().Start())
             {
+                servers.Until(() => failures() >= before + 2);
+                Assert.True(failures() >= before + 2);
                 Assert.Empty(servers.MailsTo("ssl@example.org"));
-                Assert.Equal(before + 1, File.ReadAllLines(log).Count(l => l.StartsWith("SendFullEmail Exception")));
-                Assert.True(servers.Sent("M_MESSAGES_SENT", row));
+                Assert.False(servers.Sent("M_MESSAGES_SENT", row));
+                Assert.False(servers.Sent("M_MESSAGES", message));
             }
+        }
+
+        [Fact]
+        public void EmailAndNewsletterPassesAtTheSameTimeBothSend()
+        {
+            int staff = servers.Insert("N_STAFF", "Email, EmailAddressID", "teacher@example.org", Account(0));
+            int row = Recipient(Message("Together", 1, staff), "together1@example.org");
+            int newsletter = servers.Insert("M_NEWSLETTERS", "Subject, Body", "Together", "Hello");
+            int newsletterRow = servers.Insert("M_NEWSLETTER_SENT", "NewsletterID, EmailAddress", newsletter, "together2@example.org");
+
+            using (var service = new Service())
+            {
+                Parallel.Invoke(() => service.Elapse("emailTimer_Elapsed"), () => service.Elapse("newsletterTimer_Elapsed"));
+                Assert.True(servers.Sent("M_MESSAGES_SENT", row));
+                Assert.True(servers.Sent("M_NEWSLETTER_SENT", newsletterRow));
+            }
+        }
+
+        [Fact]
+        public void UtilSendersPassTheirFailuresOn()
+        {
+            List<string> missing = new List<string> { Path.Combine(servers.Folder, "missing.txt") };
+
+            Assert.ThrowsAny<Exception>(() => Util.SendEmail("not-an-address", "One", "<p>1</p>"));
+            Assert.ThrowsAny<Exception>(() => Util.SendEmailWithSender("not-an-address", "util@example.org", "Two", "<p>2</p>"));
+            Assert.ThrowsAny<Exception>(() => Util.SendEmailWithCc("", "util@example.org", new List<string> { "not-an-address" }, "Three", "<p>3</p>"));
+            Assert.ThrowsAny<Exception>(() => Util.SendEmailWithAttachments("util@example.org", missing, "Four", "<p>4</p>"));
+            Assert.ThrowsAny<Exception>(() => Util.SendEmailWithCcAndAttachments(null, "util@example.org", new List<string>(), missing, "Five", "<p>5</p>"));
+            Assert.Empty(servers.MailsTo("util@example.org"));
         }
 
         [Fact]

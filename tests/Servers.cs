@@ -95,6 +95,15 @@ namespace EasySchoolMailService.Tests
             return Convert.ToInt32(Sql("select Sent from " + table + " where ID = @p0", id)) == 1;
         }
 
+        /// <summary>Waits up to ten seconds for the service's passes, which run off the caller's thread.</summary>
+        public void Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+        }
+
         /// <summary>The raw text of each mail the receiver took for this address.</summary>
         public List<string> MailsTo(string address)
         {
@@ -118,6 +127,12 @@ namespace EasySchoolMailService.Tests
         {
             OnStart(new string[0]);
             return this;
+        }
+
+        /// <summary>Raises a timer's Elapsed handler on the calling thread.</summary>
+        public void Elapse(string handler)
+        {
+            typeof(EasySchoolMailService).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { null, null });
         }
 
         protected override void Dispose(bool disposing)
