@@ -46,7 +46,6 @@ namespace EasySchoolMailService
 
         protected override void OnStart(string[] args)
         {
-            System.Diagnostics.Process MyProcess = System.Diagnostics.Process.GetCurrentProcess();
             // Services start with the system directory as the working directory. Switching to the
             // folder of the service's own assembly (not the host process's, which under Mono is the
             // runtime) makes the relative "debugFile.txt" land beside the service binary.
