@@ -689,7 +689,7 @@ namespace EasySchoolMailService
                         continue;
                     }
 
-                    //update message sent table - successfully sent
+                    //update newsletter sent table - successfully sent
                     try
                     {
                         cmd = new SqlCommand("M_NEWSLETTER_SENT_UPDATE", conn);
@@ -703,14 +703,14 @@ namespace EasySchoolMailService
                     }
                 }
 
-                //update messages table - all messages sent
-                foreach (int messageID in newsletterIDs)
+                //update newsletters table - all newsletters sent
+                foreach (int newsletterID in newsletterIDs)
                 {
                     try
                     {
                         cmd = new SqlCommand("M_NEWSLETTER_UPDATE", conn);
                         cmd.CommandType = CommandType.StoredProcedure;
-                        cmd.Parameters.Add(new SqlParameter("@newsletterID", messageID));
+                        cmd.Parameters.Add(new SqlParameter("@newsletterID", newsletterID));
                         cmd.ExecuteNonQuery();
                     }
                     catch (SqlException ex)
